@@ -113,11 +113,11 @@ namespace Ixdalin.CertificateTool.Application.Certificates
 
             request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
 
-            // The serial number is the current Unix time in seconds as 8 little-endian bytes, so
-            // two certificates issued within the same second get the same serial.
+            // The serial number is the current Unix time in ticks (100 ns) as 8 little-endian
+            // bytes, so certificates issued one after another under the same root get distinct serials.
             DateTime dateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            long secondsSince1970 = Convert.ToInt64((DateTime.UtcNow - dateTime).TotalSeconds);
-            byte[] serialNumber = BitConverter.GetBytes(secondsSince1970);
+            long ticksSince1970 = (DateTime.UtcNow - dateTime).Ticks;
+            byte[] serialNumber = BitConverter.GetBytes(ticksSince1970);
             var X509Cert = request.Create(parentCert, from, until, serialNumber);
 
             _logger.LogInformation("Sub-certificate created: " + X509Cert.Thumbprint);
