@@ -33,9 +33,10 @@ namespace Ixdalin.CertificateTool.Application.Tests
             """;
 
         private readonly FakeLogger<CertificateManager> _logger = new();
+        private readonly FakeLogger<ConfiguratorLoader> _loaderLogger = new();
 
         private CertificateManager CreateManager() =>
-            new(_logger, new ConfiguratorLoader(NullLogger<ConfiguratorLoader>.Instance),
+            new(_logger, new ConfiguratorLoader(_loaderLogger),
                 new CertificateService(NullLogger<CertificateService>.Instance, new CertificateHelper(NullLogger<CertificateHelper>.Instance)));
 
         private static string WriteFile(string folder, string name, string content)
@@ -111,6 +112,33 @@ namespace Ixdalin.CertificateTool.Application.Tests
             Assert.True(web.AllwaysRecreate);
             Assert.False(mail.AllwaysRecreate);
             Assert.Empty(manager.Certificates);
+        }
+
+        [Fact]
+        public void LoadConfiguration_LoadsConfiguratorBesideConfiguration_AndApplyRunsItsPreExecution()
+        {
+            // The example's DLL is copied into the test output; a configuration with its base name
+            // beside it makes LoadConfiguration load it.
+            var manager = CreateManager();
+            manager.LoadConfiguration(WriteFile(AppContext.BaseDirectory, "ExampleConfigurator.json", ConfigurationJson));
+
+            Assert.Equal(Path.Combine(AppContext.BaseDirectory, "ExampleConfigurator.dll"), manager.Configuration.CustomConfiguratorDllName);
+            // The self-signed root CA is looked up in LocalMachine\My, which Linux does not have.
+            Assert.Throws<CryptographicException>(() => manager.ApplyConfiguration());
+            Assert.All(manager.Configuration.AdditionalCertificates,
+                c => Assert.Contains(c.SubjectAlternativeNames, s => s.Token == "dns" && s.Value == Environment.MachineName));
+        }
+
+        [Fact]
+        public void LoadConfiguration_WithMissingConfigurator_LogsAndRunsOnWithoutIt()
+        {
+            var manager = CreateManager();
+            manager.LoadConfiguration(WriteFile(NewFolder(), "certificates.json",
+                ConfigurationJson.Replace("\"RootCA\"", "\"CustomConfiguratorDllName\": \"MissingConfigurator.dll\", \"RootCA\"")));
+
+            Assert.Contains(_loaderLogger.Collector.GetSnapshot(), r => r.Message.StartsWith("Could not load dll"));
+            Assert.Throws<CryptographicException>(() => manager.ApplyConfiguration());
+            Assert.Single(manager.Configuration.AdditionalCertificates[0].SubjectAlternativeNames);
         }
     }
 }
