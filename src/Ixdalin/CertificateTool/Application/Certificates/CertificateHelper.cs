@@ -255,14 +255,14 @@ namespace Ixdalin.CertificateTool.Application.Certificates
                 return;
             }
             // CNG keys expose their file name as UniqueName. Legacy CSP keys fall back to the
-            // container name.
+            // unique container name, which is their file name.
             var rsaCng = cert.GetRSAPrivateKey() as RSACng;
             string keyFileName = rsaCng?.Key.UniqueName;
 
             if (keyFileName == null)
             {
                 var rsaCryptoServiceProvider = cert.GetRSAPrivateKey() as RSACryptoServiceProvider;
-                keyFileName = rsaCryptoServiceProvider?.CspKeyContainerInfo.KeyContainerName;
+                keyFileName = rsaCryptoServiceProvider?.CspKeyContainerInfo.UniqueKeyContainerName;
             }
 
             if (keyFileName == null)

@@ -168,10 +168,8 @@ namespace Ixdalin.CertificateTool.Application.Certificates
 
         public string SearchDefaultConfigurator(string fileLocation)
         {
-            // This assumes the path contains a dot. If there is none, LastIndexOf returns -1 and
-            // Substring throws.
-            int lastPathIndex = fileLocation.LastIndexOf(".");
-            string newDllPath = fileLocation.Substring(0, lastPathIndex) + ".dll";
+            // Only the file name's extension is replaced; a name without one gets ".dll" appended.
+            string newDllPath = Path.ChangeExtension(fileLocation, ".dll");
 
             if (File.Exists(newDllPath))
                 return newDllPath;
