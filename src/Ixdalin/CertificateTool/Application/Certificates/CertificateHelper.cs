@@ -320,7 +320,7 @@ namespace Ixdalin.CertificateTool.Application.Certificates
             try
             {
                 NTAccount account = new NTAccount(accountName);
-                SecurityIdentifier securityIdentifier = (SecurityIdentifier)account.Translate(typeof(SecurityIdentifier));
+                account.Translate(typeof(SecurityIdentifier));
             }
             catch (Exception)
             {

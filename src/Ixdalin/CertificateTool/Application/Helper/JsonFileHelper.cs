@@ -14,8 +14,7 @@ namespace Ixdalin.CertificateTool.Application.Helper
         public static String ReplaceJson(string jsonString, List<string> jsonChildNames, string replaceValue)
         {
             dynamic data = JsonConvert.DeserializeObject(jsonString);
-            var index = 0;
-            var lastChild = GetLastChild(data, jsonChildNames, index);
+            var lastChild = GetLastChild(data, jsonChildNames, 0);
 
             lastChild.Value = replaceValue;
             return data.ToString();
