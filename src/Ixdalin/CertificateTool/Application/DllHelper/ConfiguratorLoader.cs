@@ -67,7 +67,7 @@ namespace Ixdalin.CertificateTool.Application.DllHelper
                         _assembly = AssemblyLoadContext.Default.LoadFromAssemblyPath(ConfigPath);
                         status = true;
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         _logger.LogWarning("Could not load from path: " + ConfigPath);
 
@@ -81,7 +81,7 @@ namespace Ixdalin.CertificateTool.Application.DllHelper
                             _assembly = AssemblyLoadContext.Default.LoadFromAssemblyPath(ConfigPath);
                             status = true;
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             _logger.LogWarning("Could not load from path: " + ConfigPath);
                         }
@@ -99,7 +99,7 @@ namespace Ixdalin.CertificateTool.Application.DllHelper
                             _assembly = AssemblyLoadContext.Default.LoadFromAssemblyPath(ConfigPath);
                             status = true;
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             _logger.LogWarning("Could not load from path: " + ConfigPath);
                             // The rethrow lands in the outer catch, which logs it and returns
